@@ -4,6 +4,5 @@
            {
                Application.EnableVisualStyles();
                Application.SetCompatibleTextRenderingDefault(false);
-               Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
            }
        }

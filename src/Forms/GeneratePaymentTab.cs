@@ -14,8 +14,7 @@ sealed partial class GeneratePaymentTab : UserControl
     public event EventHandler? PaymentCreated;
 
     // Only letters, numbers, spaces and full stops.
-    [GeneratedRegex(@"^[A-Za-z0-9 .]+$")]
-    private static partial Regex SafeDescription();
+    private static Regex SafeDescription() => new(@"^[A-Za-z0-9 .]+$");
 
     readonly Label _notice;
     readonly ComboBox _account;

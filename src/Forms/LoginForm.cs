@@ -235,9 +235,9 @@ internal sealed class LoginForm : Form
         if (user.MustChangePassword)
         {
             var chosen = Dialogs.NewPassword(this, "Choose a new password",
-                $"Welcome, {user.Username}. Choose your own password to continue.", allowClear: true);
+                $"Welcome, {user.Username}. Choose your own password to continue.", allowCancel: true);
             if (chosen is null) return;
-            UserStore.SetPassword(user, chosen);
+            UserStore.SetPassword(user, chosen, mustChangePassword: false);
             AuditLog.Write(user.Username, "Password changed", "Replaced temporary password at sign-in");
         }
 

@@ -140,13 +140,12 @@ internal sealed class UsersPanel : Panel
         if (user == null) return;
 
         string? password = Dialogs.NewPassword(Owner, "Reset password",
-            $"Set a temporary password for {user.Username}. They'll be asked to choose their own at next sign-in.",
-            mustChange: true);
+            $"Set a temporary password for {user.Username}. They'll be asked to choose their own at next sign-in.");
         if (password == null) return;
 
         Try(() =>
         {
-            UserStore.SetPassword(user, password, mustChange: true);
+            UserStore.SetPassword(user, password, mustChangePassword: true);
             AuditLog.Write(AuditAction.PasswordReset, $"For \"{user.Username}\"");
         });
 

@@ -6,9 +6,6 @@ using System.Text.Json.Serialization;
 
 namespace DirectPay.Services;
 
-/// <summary>A Fire account: its number (ICAN), name and currency.</summary>
-internal record FireAccount(long Ican, string Name, string Currency);
-
 /// <summary>
 /// Thin client for the authenticated part of the Fire Business API:
 /// /v1/apps/accesstokens, /v1/accounts and /v1/paymentrequests. The access

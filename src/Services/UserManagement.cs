@@ -198,8 +198,11 @@ static class UserStore
         user.Iterations = Iterations;
     }
 
-    private static byte[] Derive(string password, byte[] salt, int iterations) =>
-        Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, 32);
+    private static byte[] Derive(string password, byte[] salt, int iterations)
+    {
+        using var pbkdf2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256);
+        return pbkdf2.GetBytes(32);
+    }
 
     // ---- Persistence ----------------------------------------------------
 
