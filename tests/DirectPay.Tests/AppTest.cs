@@ -1,5 +1,6 @@
 using System.Reflection;
 using DirectPay.Services;
+using DirectPay.Stubs;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,15 +16,34 @@ public abstract class AppTest
 {
     private static readonly string Root = Path.Combine(Path.GetTempPath(), "directpay-tests-" + Guid.NewGuid().ToString("N"));
 
-    static AppTest()
+    static AppTest() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+
+    /// <summary>A loopback address with nothing behind it, so a sync fails at once unless a test answers it.</summary>
+    private static readonly string NobodyUrl = LoopbackUrl();
+
+    /// <summary>The Fire API replacement and the licence console stand-in, from stubs/.</summary>
+    protected static readonly string StubUrl = LoopbackUrl();
+
+    private static readonly StubServer Server = new(StubUrl);
+
+    internal static string LoopbackUrl()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
-        // A loopback port with nothing behind it, so a sync fails at once unless a test answers it.
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
-        Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}");
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
+        return $"http://127.0.0.1:{port}/";
     }
+
+    protected static void UseLicenceConsole(string url) => Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", url);
+
+    protected static FireData StubCredentials => FireData.Load();
+
+    protected static void UseStubCredentials() => SettingsStore.Save(new FireSettings
+    {
+        ClientId = StubCredentials.ClientId, ClientKey = StubCredentials.ClientKey,
+        RefreshToken = StubCredentials.RefreshToken, ApiBaseUrl = StubUrl,
+    });
 
     /// <summary>The text of every message box shown, in order.</summary>
     protected readonly List<string> Messages = [];
@@ -42,6 +62,7 @@ public abstract class AppTest
         SetStatic(typeof(SyncService), "<State>k__BackingField", new LicenceState());
         SetStatic(typeof(SyncService), "<LastError>k__BackingField", null);
         Session.End();
+        UseLicenceConsole(NobodyUrl);
     }
 
     protected static void SetStatic(Type type, string field, object? value) =>

@@ -38,4 +38,18 @@ public class MainWindowTests : AppTest
         Assert.True(SyncService.NeedsLicenceKey);
         Assert.Empty(Messages);
     });
+
+    [Fact]
+    public void AUserDisabledByTheOwnerIsSignedOut() => OnUiThread(() =>
+    {
+        var alice = SignedIn("alice");
+        Activated();
+        using var console = new ConsoleResponder(_ => $$"""{"status":"Active","commands":[{"id":1,"type":"DisableUser","userId":"{{alice.Id}}"}]}""");
+
+        var main = Show(new MainForm());
+        WaitFor(() => main.IsDisposed || !main.Visible);
+
+        Assert.True(main.SignOutRequested);
+        Assert.StartsWith("Your account has been disabled by ", Messages.Single());
+    });
 }

@@ -45,4 +45,52 @@ public class SettingsTests : AppTest
         Assert.Equal("", Field<TextBox>(tab, "Current password").Text);
         Assert.Equal(("bob", "Password changed", "Own password"), AuditLog.ReadAll().Select(e => (e.User, e.Action, e.Details)).Single());
     });
+
+    [Fact]
+    public void TestsAndSavesTheFireCredentials() => OnUiThread(() =>
+    {
+        SignedIn();
+        var tab = Host(new SettingsTab());
+        Type(tab, "Client ID", StubCredentials.ClientId);
+        Type(tab, "Client Key", "not-the-key");
+        Type(tab, "Refresh Token", StubCredentials.RefreshToken);
+        Type(tab, "API base URL", "http://example.com");
+        Assert.Equal("The API base URL must be a full https:// address.", NextMessage(() => Click(tab, "Test connection")));
+
+        Type(tab, "API base URL", StubUrl);
+        Assert.StartsWith("Could not sign in to Fire.", NextMessage(() => Click(tab, "Test connection")));
+        Assert.Contains("The hash does not match the client key. (code 50002)", Messages.Last());
+        Type(tab, "Client Key", StubCredentials.ClientKey);
+        Assert.Equal("Connected to Fire.\n\n  • Main account (EUR) - ICAN 52001\n  • UK sales (GBP) - ICAN 52002\n\nRemember to click Save.",
+            NextMessage(() => Click(tab, "Test connection")));
+
+        Assert.Equal("Credentials saved.", NextMessage(() => Click(tab, "Save")));
+        Assert.Equal("No changes to save.", NextMessage(() => Click(tab, "Save")));
+        Assert.Equal(StubCredentials.ClientKey, SettingsStore.Load().ClientKey);
+        Assert.Equal($"Client ID, Client Key, Refresh Token, API base URL ({StubUrl})", AuditLog.ReadAll().Single(e => e.Action == "API credentials changed").Details);
+        Assert.DoesNotContain(AuditLog.ReadAll(), e => e.Details.Contains(StubCredentials.ClientKey) || e.Details.Contains(StubCredentials.RefreshToken));
+
+        Assert.True(Field<TextBox>(tab, "Client Key").UseSystemPasswordChar);
+        All(tab).OfType<CheckBox>().Single(c => c.Text == "Show secrets").Checked = true;
+        Assert.False(Field<TextBox>(tab, "Client Key").UseSystemPasswordChar);
+    });
+
+    [Fact]
+    public void SyncNowUpdatesTheLicenceStatusLine() => OnUiThread(() =>
+    {
+        SignedIn();
+        Activated();
+        SyncService.State.Status = LicenceStatus.Unknown;
+        using var console = new ConsoleResponder(round => $$"""{"status":"Active","notice":"Round {{round}}"}""");
+        var main = Show(new MainForm());
+        bool Notice(string text) => All(main).OfType<Label>().Any(l => l.Visible && l.Text.EndsWith(": " + text));
+        WaitFor(() => Notice("Round 0"));
+
+        Click(main, "Sync now");
+        WaitFor(() => Notice("Round 1"));
+
+        var status = Field<Label>(main, "Status").Text;
+        Assert.StartsWith("Licence ...00001  ·  Active\nLast sync: " + DateTime.Now.ToString("dd MMM yyyy"), status);
+        Assert.EndsWith("PC ID: " + SyncService.State.InstallationId, status);
+    });
 }
