@@ -69,7 +69,7 @@ sealed partial class GeneratePaymentTab : UserControl
 
         var form = Ui.Grid(170);
         Ui.Span(form, _notice);
-        var intro = Ui.Hint("Requests are created in your organisation's own Fire account. Your customer pays through Fire's open banking service and funds settle directly into your Fire account. Sample Vendor Co. provides this software only and never handles the money.");
+        var intro = Ui.Hint($"Requests are created in your organisation's own Fire account. Your customer pays through Fire's open banking service and funds settle directly into your Fire account. {Vendor.Name} provides this software only and never handles the money.");
         intro.MaximumSize = new Size(700, 0);
         Ui.Span(form, intro);
 

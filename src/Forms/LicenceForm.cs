@@ -49,7 +49,7 @@ internal sealed class LicenceForm : Form
         var buttons = Ui.Flow(_activate, cancel);
         buttons.Anchor = AnchorStyles.Right;
         Ui.Span(grid, buttons);
-        var notice = Ui.Hint("Software by Kestrel Bay Ltd, a technology provider only. Payments are processed by your organisation's own Fire account, not by Kestrel Bay Ltd.\nThe software is licensed and managed by Kestrel Bay Ltd; users, activity and payment requests are shared with them.");
+        var notice = Ui.Hint(Vendor.ShortStatement + $"\nThe software is licensed and managed by {Vendor.Name}; users, activity and payment requests are shared with them.");
         notice.MaximumSize = new Size(430, 0);
         Ui.Span(grid, notice);
 
@@ -77,7 +77,7 @@ internal sealed class LicenceForm : Form
         {
             Ui.Error(this, ex is OwnerApiException
                 ? ex.Message
-                : "Couldn't reach the Kestrel Bay Ltd licence server. Check the internet connection.");
+                : $"Couldn't reach the {Vendor.Name} licence server. Check the internet connection.");
         }
         finally
         {

@@ -19,8 +19,7 @@ internal sealed class LoginForm : Form
 {
     private const int MaxAttempts = 5;
 
-    private const string ProviderTermsAcknowledgement =
-        "My organisation has its own business account with Fire (a regulated payment provider), and I understand that Kestrel Bay Ltd only provides this software and does not process or hold any payments.";
+    private const string ProviderTermsAcknowledgement = Vendor.SetupAcknowledgement;
 
     private readonly bool _firstRun;
 
@@ -75,7 +74,7 @@ internal sealed class LoginForm : Form
         {
             Ui.Span(grid, Ui.Hint("You'll be the Admin for this organisation. You can add other users in Settings."));
             Ui.Row(grid, "Licence key", _licenceKey);
-            Ui.Row(grid, "", Ui.Hint("From Kestrel Bay Ltd. Looks like KBL-XXXXX-XXXXX-XXXXX-XXXXX"));
+            Ui.Row(grid, "", Ui.Hint($"From {Vendor.Name}. Looks like KBL-XXXXX-XXXXX-XXXXX-XXXXX"));
             Ui.Row(grid, "Organisation name", _organisation);
         }
         Ui.Row(grid, _firstRun ? "Admin username" : "Username", _username);
@@ -85,8 +84,7 @@ internal sealed class LoginForm : Form
             Ui.Row(grid, "Confirm password", _confirm);
             Ui.Span(grid, new Label
             {
-                Text = "Kestrel Bay Ltd is a technology provider only. It is not a bank, payment institution or electronic money institution, is not authorised or regulated by the Central Bank of Ireland or the Financial Conduct Authority, and never holds, receives, transfers or has access to your funds or your customers' funds.\n\n" +
-                       "To use this software your organisation must have its own business account with Fire Financial Services Limited (Fire), a regulated payment provider, and must complete Fire's onboarding directly with them. Payment requests are created through your Fire account using your own API credentials, and payments are made by your customers through Fire's open banking service, settling directly into your Fire account. Kestrel Bay Ltd is not affiliated with, endorsed by, or acting on behalf of Fire.",
+                Text = Vendor.ProviderRoleStatement + "\n\n" + Vendor.RegulatedProviderStatement,
                 AutoSize = true,
                 MaximumSize = new Size(420, 0),
                 Font = Ui.HintFont,
@@ -99,7 +97,7 @@ internal sealed class LoginForm : Form
                 AutoSize = true,
                 Font = Ui.HintFont,
             };
-            apply.LinkClicked += (_, _) => OpenUrl("https://www.fire.com");
+            apply.LinkClicked += (_, _) => OpenUrl(Vendor.ProviderWebsite);
             Ui.Span(grid, apply);
 
             // Click on the wording toggles the box, so the box doesn't have to be the only
@@ -124,7 +122,7 @@ internal sealed class LoginForm : Form
         var buttons = Ui.Flow(_ok, cancel);
         buttons.Anchor = AnchorStyles.Right;
         Ui.Span(grid, buttons);
-        var notice = Ui.Hint("Software by Kestrel Bay Ltd, a technology provider only. Payments are processed by your organisation's own Fire account, not by Kestrel Bay Ltd.\nThe app is licensed and managed by Kestrel Bay Ltd; users, activity and payment requests are shared with them.");
+        var notice = Ui.Hint(Vendor.ShortStatement + $"\nThe app is licensed and managed by {Vendor.Name}; users, activity and payment requests are shared with them.");
         notice.MaximumSize = new Size(420, 0);
         notice.Margin = new Padding(3, 12, 3, 0);
         Ui.Span(grid, notice);
@@ -150,7 +148,7 @@ internal sealed class LoginForm : Form
         var user = _username.Text.Trim();
 
         // Everything is checked before the network call: nothing happens if anything is wrong.
-        if (key.Length < 10) { Ui.Error(this, "Enter the licence key you received from Kestrel Bay Ltd."); return; }
+        if (key.Length < 10) { Ui.Error(this, $"Enter the licence key you received from {Vendor.Name}."); return; }
         if (org.Length == 0) { Ui.Error(this, "Enter your organisation's name."); return; }
         if (user.Length == 0) { Ui.Error(this, "Enter a username for the Admin."); return; }
         var problem = PasswordPolicy.Check(_password.Text, _confirm.Text);
@@ -158,7 +156,7 @@ internal sealed class LoginForm : Form
         if (!_acknowledge.Checked)
         {
             Ui.Error(this, "Please confirm that your organisation has its own Fire business account. " +
-                "Kestrel Bay Ltd only provides the software; payments are handled by Fire.");
+                $"{Vendor.Name} only provides the software; payments are handled by Fire.");
             return;
         }
 
@@ -173,7 +171,7 @@ internal sealed class LoginForm : Form
         {
             Ui.Error(this, ex is OwnerApiException
                 ? ex.Message
-                : "Couldn't reach the Kestrel Bay Ltd licence server. Check the internet connection and try again.");
+                : $"Couldn't reach the {Vendor.Name} licence server. Check the internet connection and try again.");
             return;
         }
         finally

@@ -116,7 +116,7 @@ internal sealed class MainForm : Form
             : "Offline" + (state.LastSuccessfulSyncUtc is { } stale ? $" (last sync {stale.ToLocalTime():dd MMM HH:mm})" : "");
 
         var hasNotice = !string.IsNullOrWhiteSpace(state.Notice);
-        _notice.Text = hasNotice ? $"Message from Kestrel Bay Ltd: {state.Notice}" : "";
+        _notice.Text = hasNotice ? $"Message from {Vendor.Name}: {state.Notice}" : "";
         _notice.Visible = hasNotice;
         if (hasNotice) _notice.Height = TextRenderer.MeasureText(_notice.Text, _notice.Font, new Size(Math.Max(200, ClientSize.Width - 24), 0), TextFormatFlags.WordBreak).Height + 18;
     }
@@ -135,7 +135,7 @@ internal sealed class MainForm : Form
         {
             _closingForReason = true;
             Ui.Error(this, user.DisabledByOwner
-                ? "Your account has been disabled by Kestrel Bay Ltd. You'll be signed out."
+                ? $"Your account has been disabled by {Vendor.Name}. You'll be signed out."
                 : "Your account has been disabled. You'll be signed out.");
             SignOutRequested = true;
             Close();

@@ -80,7 +80,7 @@ internal sealed class SettingsTab : UserControl
         var grid = Ui.Grid(170);
 
         Ui.Span(grid, Ui.Hint(
-            "This software is licensed and managed by Bluefield Tech Ltd. Users, the audit log and payment requests are " +
+            $"This software is licensed and managed by {Vendor.Name}. Users, the audit log and payment requests are " +
             "shared with them, and they can suspend the software, disable users or require a password change. Their actions " +
             "appear in your audit log. Your Fire API credentials are never shared with them."));
 
@@ -126,7 +126,7 @@ internal sealed class SettingsTab : UserControl
 
         Ui.Span(grid, Ui.Hint(
             "These are your organisation's own credentials from your Fire business account. " +
-            "Bluefield Tech Ltd doesn't provide, see or store them.\n" +
+            $"{Vendor.Name} doesn't provide, see or store them.\n" +
             "In Fire (Settings > API), create an API application with the permissions \"Create a Payment Request\", " +
             "\"Get Payment Request\" (for payment status), \"Get Payment Details\" and \"List all accounts\", then copy its " +
             "Client ID, Client Key and Refresh Token here. Only Admins can see or change these."));
@@ -138,7 +138,7 @@ internal sealed class SettingsTab : UserControl
             Font = Ui.HintFont,
             Margin = new Padding(3, 0, 3, 6),
         };
-        apply.LinkClicked += (_, _) => OpenUrl("https://www.fire.com");
+        apply.LinkClicked += (_, _) => OpenUrl(Vendor.ProviderWebsite);
 
         Ui.Span(grid, apply);
 
@@ -158,7 +158,7 @@ internal sealed class SettingsTab : UserControl
                 _testButton));
 
         Ui.Span(grid, Ui.Hint(
-            "Credentials are encrypted for this Windows user and stored only on this PC, in %APPDATA%\\Bluefield Tech\\DirectPay."));
+            $"Credentials are encrypted for this Windows user and stored only on this PC, in {AppPaths.DataDir}."));
 
         _showSecrets.CheckedChanged += (_, _) =>
         {
@@ -320,7 +320,7 @@ internal sealed class SettingsTab : UserControl
 
         Ui.Span(grid, Ui.Hint(
             $"Signed in as {user.Username} ({user.RoleName}). " +
-            "This app is managed by Bluefield Tech Ltd, who can see users, activity and payment requests."));
+            $"This app is managed by {Vendor.Name}, who can see users, activity and payment requests."));
 
         Ui.Row(grid, "Current password", _currentPassword);
         Ui.Row(grid, "New password", _newPassword);
@@ -371,22 +371,15 @@ internal sealed class SettingsTab : UserControl
         {
             Text =
                 $"DirectPay  v{Vendor.AppVersion}\n" +
-                $"© {DateTime.Now.Year} Bluefield Tech Ltd",
+                $"© {DateTime.Now.Year} {Vendor.Name}",
             AutoSize = true,
             Margin = new Padding(3, 0, 3, 8),
         });
 
         foreach (var notice in new[]
         {
-            "Bluefield Tech Ltd is a technology provider only. It is not a bank, payment institution or electronic money " +
-            "institution, is not authorised or regulated by the Central Bank of Ireland or the Financial Conduct Authority, " +
-            "and never holds, receives, transfers or has access to your funds or your customers' funds.",
-            "To use this software your organisation must have its own business account with Fire Financial Services Limited (Fire), " +
-            "a regulated payment provider, and must complete Fire's onboarding directly with them. " +
-            "Payment requests are created through your Fire account using your own API credentials, " +
-            "and payments are made by your customers through Fire's open banking service, " +
-            "settling directly into your Fire account. Bluefield Tech Ltd" +
-            " is not affiliated with, endorsed by, or acting on behalf of Fire.",
+            Vendor.ProviderRoleStatement,
+            Vendor.RegulatedProviderStatement,
         })
         {
             var label = Ui.Hint(notice);
@@ -405,9 +398,9 @@ internal sealed class SettingsTab : UserControl
 
         foreach (var (text, url) in new[]
         {
-            ("Terms of use", "https://www.yourdomain.com/terms"),
-            ("Bluefield Tech Ltd website", "https://www.yourdomain.com"),
-            ("Fire (fire.com)", "https://www.fire.com"),
+            ("Terms of use", Vendor.TermsUrl),
+            ($"{Vendor.Name} website", Vendor.Website),
+            ("Fire (fire.com)", Vendor.ProviderWebsite),
         })
         {
             var link = new LinkLabel { Text = text, AutoSize = true, Margin = new Padding(3, 0, 16, 0) };

@@ -62,7 +62,7 @@ internal sealed class UsersPanel : Panel
         foreach (AppUser user in UserStore.Users.OrderBy(u => u.Role).ThenBy(u => u.Username))
         {
             string status = user.Disabled
-                ? (user.DisabledByOwner ? "Disabled by Fabrikam Systems" : "Disabled")
+                ? (user.DisabledByOwner ? $"Disabled by {Vendor.Name}" : "Disabled")
                 : (user.MustChangePassword ? "Must change password" : "Active");
             // Compared by reference, so this relies on the store and the session holding the same
             // AppUser instance.

@@ -278,17 +278,17 @@ static class SyncService
     public static string? BlockingReason()
     {
         var s = State;
-        if (!s.IsActivated) return "This copy of the app isn't activated. Enter the licence key from Contoso Ltd.";
+        if (!s.IsActivated) return $"This copy of the app isn't activated. Enter the licence key from {Vendor.Name}.";
 
         switch (s.Status)
         {
             case "Suspended":
                 var why = s.SuspendedMessage.Length > 0 ? $"\n\n{s.SuspendedMessage}" : "";
-                return $"This app has been suspended by Contoso Ltd.{why}\n\nPlease contact Contoso Ltd.";
+                return $"This app has been suspended by {Vendor.Name}.{why}\n\nPlease contact {Vendor.Name}.";
             case "Invalid":
-                return "This licence is no longer valid. Please contact Contoso Ltd for a new licence key.";
+                return $"This licence is no longer valid. Please contact {Vendor.Name} for a new licence key.";
             case "Deactivated":
-                return "This PC has been deactivated by Contoso Ltd. Enter a licence key to activate it again.";
+                return $"This PC has been deactivated by {Vendor.Name}. Enter a licence key to activate it again.";
         }
 
         if (UpdateRequired)

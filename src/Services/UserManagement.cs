@@ -144,7 +144,7 @@ static class UserStore
         if (!byOwner)
         {
             if (!disabled && user.DisabledByOwner)
-                throw new InvalidOperationException($"{user.Username} was disabled by Contoso Ltd. Contact them to re-enable this user.");
+                throw new InvalidOperationException($"{user.Username} was disabled by {Vendor.Name}. Contact them to re-enable this user.");
             // Owner commands bypass the last-admin rule, so the owner may disable the only admin.
             if (disabled && user.IsAdmin) EnsureAnotherActiveAdmin(user);
         }

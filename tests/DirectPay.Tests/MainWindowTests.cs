@@ -18,7 +18,7 @@ public class MainWindowTests : AppTest
         var tabs = All(admin).OfType<TabControl>().Single();
         WaitFor(() => tabs.SelectedTab.Text == "Settings");
         Assert.Equal(["Generate Payment", "History", "Audit Log", "Settings"], Tabs(admin));
-        Assert.EndsWith(": Maintenance tonight.", All(admin).OfType<Label>().First(l => l.Visible && l.Dock == DockStyle.Top && l.Text.StartsWith("Message from")).Text);
+        Assert.Contains(All(admin).OfType<Label>(), l => l.Visible && l.Text == $"Message from {Vendor.Name}: Maintenance tonight.");
         admin.Close();
 
         Session.Start(UserStore.AddUser("bob", UserRole.User, "password1"));
@@ -50,6 +50,6 @@ public class MainWindowTests : AppTest
         WaitFor(() => main.IsDisposed || !main.Visible);
 
         Assert.True(main.SignOutRequested);
-        Assert.StartsWith("Your account has been disabled by ", Messages.Single());
+        Assert.Equal($"Your account has been disabled by {Vendor.Name}. You'll be signed out.", Messages.Single());
     });
 }

@@ -93,4 +93,17 @@ public class SettingsTests : AppTest
         Assert.StartsWith("Licence ...00001  ·  Active\nLast sync: " + DateTime.Now.ToString("dd MMM yyyy"), status);
         Assert.EndsWith("PC ID: " + SyncService.State.InstallationId, status);
     });
+
+    [Fact]
+    public void AboutShowsTheVersionTheVendorsStatementsAndLinks() => OnUiThread(() =>
+    {
+        SignedIn("bob", UserRole.User);
+        var tab = Host(new SettingsTab());
+        var about = All(tab).OfType<GroupBox>().Single(g => g.Text == "About");
+        var labels = All(about).Select(c => c.Text).ToArray();
+
+        Assert.Equal($"DirectPay  v{Vendor.AppVersion}\n© {DateTime.Now.Year} {Vendor.Name}", labels[1]);
+        Assert.Equal([Vendor.ProviderRoleStatement, Vendor.RegulatedProviderStatement], labels.Skip(2).Take(2));
+        Assert.Equal(["Terms of use", $"{Vendor.Name} website", "Fire (fire.com)"], All(about).OfType<LinkLabel>().Select(l => l.Text));
+    });
 }

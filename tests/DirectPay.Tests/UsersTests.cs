@@ -88,7 +88,7 @@ public class UsersTests : AppTest
 
         Select(list, "bob");
 
-        Assert.StartsWith("bob | User | Disabled by ", Rows(list)[1]);
+        Assert.StartsWith($"bob | User | Disabled by {Vendor.Name} |", Rows(list)[1]);
         Assert.False(Find<Button>(panel, "Enable").Enabled);
         Assert.StartsWith("bob was disabled by", Assert.Throws<InvalidOperationException>(() => UserStore.SetDisabled(bob, false)).Message);
     });
