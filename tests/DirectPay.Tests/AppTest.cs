@@ -37,7 +37,7 @@ public abstract class AppTest
 
     protected static void UseLicenceConsole(string url) => Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", url);
 
-    protected static FireData StubCredentials => FireData.Load();
+    protected static readonly FireData StubCredentials = FireData.Load();
 
     protected static void UseStubCredentials() => SettingsStore.Save(new FireSettings
     {

@@ -6,7 +6,7 @@ namespace DirectPay.Tests;
 
 public class AuditLogTests : AppTest
 {
-    private string _csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+    private readonly string _csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
 
     [Fact]
     public void ListsNewestFirstSearchesFiltersVerifiesAndExports() => OnUiThread(() =>

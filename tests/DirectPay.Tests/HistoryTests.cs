@@ -6,7 +6,7 @@ namespace DirectPay.Tests;
 
 public class HistoryTests : AppTest
 {
-    private string _csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+    private readonly string _csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
 
     private static HistoryItem Item(string code, string myRef, decimal amount) => new()
     {
