@@ -35,7 +35,7 @@ public abstract class AppTest
         return $"http://127.0.0.1:{port}/";
     }
 
-    protected static void UseLicenceConsole(string url) => Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", url);
+    internal static void UseLicenceConsole(string url) => Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", url);
 
     protected static readonly FireData StubCredentials = FireData.Load();
 

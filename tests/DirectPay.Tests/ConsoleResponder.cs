@@ -15,7 +15,7 @@ internal sealed class ConsoleResponder : IDisposable
         var url = AppTest.LoopbackUrl();
         _listener.Prefixes.Add(url);
         _listener.Start();
-        Environment.SetEnvironmentVariable("MERCURY_CONSOLE_URL", url);
+        AppTest.UseLicenceConsole(url);
         Task.Run(async () =>
         {
             while (true)
