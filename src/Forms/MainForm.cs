@@ -147,8 +147,8 @@ internal sealed class MainForm : Form
         _closingForReason = true;
         // A machine that needs a licence key goes back to the activation screen instead of closing outright.
         SignOutRequested = SyncService.NeedsLicenceKey;
-        Close();
         if (!SignOutRequested) Program.AllowedToRun();
+        Close();
     }
 
     /// <summary>The title shows the organisation's current name.</summary>

@@ -53,11 +53,17 @@ public class LicenceBlockingTests : AppTest
         Activated();
         SignedIn();
         SyncService.State.Status = LicenceStatus.Suspended;
+        SyncService.State.SuspendedMessage = "Invoice overdue.";
 
-        var main = Show(new MainForm());
-        WaitFor(() => main.IsDisposed || !main.Visible);
+        // Run as Program.Main runs it; the guard's throw ends Application.Run if closing the window does not.
+        var main = new MainForm();
+        using var guard = new System.Windows.Forms.Timer { Interval = 20000 };
+        guard.Tick += (_, _) => throw new TimeoutException("Application.Run did not return when the window closed.");
+        guard.Start();
+        Application.Run(main);
 
         Assert.False(main.SignOutRequested);
         Assert.StartsWith("This app has been suspended by", Messages.Single());
+        Assert.Contains("Invoice overdue.", Messages.Single());
     });
 }
