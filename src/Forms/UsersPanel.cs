@@ -147,10 +147,8 @@ internal sealed class UsersPanel : Panel
         {
             UserStore.SetPassword(user, password, mustChangePassword: true);
             AuditLog.Write(AuditAction.PasswordReset, $"For \"{user.Username}\"");
+            Ui.Info(Owner, $"Password reset. Give {user.Username} the temporary password in person or by phone, not by email.");
         });
-
-        // Shown even when the reset failed, because Try swallows the error and returns normally.
-        Ui.Info(Owner, $"Password reset. Give {user.Username} the temporary password in person or by phone, not by email.");
     }
 
     private void OnToggleRole()
