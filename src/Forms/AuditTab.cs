@@ -125,7 +125,15 @@ internal sealed class AuditTab : UserControl
         }
 
         // UTF8Encoding(true) writes a byte order mark so spreadsheet tools detect UTF-8.
-        File.WriteAllText(dialog.FileName, csv.ToString(), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, csv.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Ui.Error(FindForm(), "The file couldn't be saved.\n\n" + ex.Message);
+            return;
+        }
         AuditLog.Write("Audit log exported", $"{rows.Count} entries to {Path.GetFileName(dialog.FileName)}");
         Ui.Info(FindForm(), $"Exported {rows.Count} entries.");
         // Reload so the "Audit log exported" entry just written appears in the list.

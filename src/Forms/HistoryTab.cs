@@ -204,7 +204,12 @@ sealed class HistoryTab : UserControl
                 h.CreatedAt.ToString("yyyy-MM-dd HH:mm"), h.CreatedBy, h.Amount.ToString("0.00"), h.Currency,
                 h.Status, h.PaidAmount.ToString("0.00"), h.MyRef, h.Description, h.Code, h.Link));
         // Written with a byte-order mark so spreadsheet programs recognise the file as UTF-8.
-        File.WriteAllText(dlg.FileName, csv.ToString(), new System.Text.UTF8Encoding(true));
+        try { File.WriteAllText(dlg.FileName, csv.ToString(), new System.Text.UTF8Encoding(true)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Ui.Error(FindForm(), "The file couldn't be saved.\n\n" + ex.Message);
+            return;
+        }
         AuditLog.Write("History exported", $"{_items.Count} rows to {Path.GetFileName(dlg.FileName)}");
         Ui.Info(FindForm(), $"Exported {_items.Count} payment requests.");
     }
