@@ -19,6 +19,7 @@ internal static class PaymentStatusService
         // Local time, which is the same clock CreatedAt is compared against.
         var cutoff = DateTime.Now - CheckWindow;
         var changed = 0;
+        var reached = 0;
         var toCheck = history
             .Where(h => !PaymentStatus.IsFinal(h) && h.CreatedAt >= cutoff)
             .OrderBy(h => h.StatusCheckedAt ?? DateTime.MinValue)
@@ -57,6 +58,7 @@ internal static class PaymentStatusService
                     h.StatusDirty = true;
                     changed++;
                 }
+                reached++;
             }
         }
         finally
@@ -65,7 +67,7 @@ internal static class PaymentStatusService
             var latest = HistoryStore.Load();
             // Items not reached before an error are skipped, so their stored state stays
             // unchanged.
-            foreach (var h in toCheck.Where(h => h.StatusCheckedAt is not null))
+            foreach (var h in toCheck.Take(reached))
             {
                 var stored = latest.FirstOrDefault(x => x.Code == h.Code);
                 if (stored is not null)
