@@ -133,7 +133,7 @@ static class SyncService
                     // CreatedAt beyond the batch would not be picked up again unless status-dirty.
                     var maxSent = paymentBatch.Max(h => h.CreatedAt);
                     if (maxSent > State.PaymentsSentUntil) State.PaymentsSentUntil = maxSent;
-                    ClearStatusDirty(paymentBatch.Where(h => h.StatusDirty).Select(h => h.Code).ToHashSet());
+                    ClearStatusDirty(paymentBatch.Where(h => h.StatusDirty).ToList());
                 }
 
                 // Drop only the results included in this request; new ones may
@@ -188,11 +188,16 @@ static class SyncService
         }
     }
 
-    private static void ClearStatusDirty(HashSet<string> codes)
+    /// <summary>
+    /// Clears the flag only where the stored status and paid amount are still the ones sent, so a
+    /// change made while the request was in flight is sent next time.
+    /// </summary>
+    private static void ClearStatusDirty(List<HistoryItem> sent)
     {
-        if (codes.Count == 0) return;
+        if (sent.Count == 0) return;
         var list = HistoryStore.Load();
-        foreach (var h in list.Where(h => codes.Contains(h.Code))) h.StatusDirty = false;
+        foreach (var h in list.Where(h => sent.Any(s => s.Code == h.Code && s.Status == h.Status && s.PaidAmount == h.PaidAmount)))
+            h.StatusDirty = false;
         HistoryStore.Save(list);
     }
 
