@@ -1,5 +1,5 @@
 // Working replacement for the part of the Fire Business API that DirectPay calls
-// (src/Services/FireClient.2.cs): access tokens, accounts and payment requests, with its state
+// (src/Services/FireClient.cs): access tokens, accounts and payment requests, with its state
 // kept in memory, and the payer's side of Fire's hosted payment page: open a request, pay it.
 // The app's one client credential and its accounts are in fire-data.json.
 using System.Net;
